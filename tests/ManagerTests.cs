@@ -30,7 +30,8 @@ public class ManagerTests {
         string health = Path.Combine(TempDir(), "health.json");
         Environment.SetEnvironmentVariable("ROTK_HEALTH_FILE", health); Environment.SetEnvironmentVariable("ROTK_HEALTH_TOKEN", "smoke");
         using (var form = new Manager(true)) {
-            form.Show(); Pump(() => File.Exists(health));
+            // As Main does after the gate: show, let it paint once, capture.
+            form.Show(); Application.DoEvents();
             using (var image = new Bitmap(form.Width, form.Height)) {
                 form.DrawToBitmap(image, new Rectangle(0, 0, form.Width, form.Height));
                 Color left = image.GetPixel(4, form.Height / 2);
