@@ -8,7 +8,7 @@ using static Helpers;
 
 public class ManagerTests {
     [SetUp] public void Clear() {
-        foreach (string name in new[] { "ROTK_GAME_ROOT", "ROTK_LAUNCHER_PATH", "ROTK_HEALTH_FILE", "ROTK_HEALTH_TOKEN", "ROTK_UPDATE_TARGET" }) Environment.SetEnvironmentVariable(name, null);
+        foreach (string name in new[] { "ROTK_GAME_ROOT", "ROTK_LAUNCHER_PATH", "ROTK_HEALTH_FILE", "ROTK_HEALTH_TOKEN", "ROTK_UPDATE_TARGET", "NODE_OPTIONS" }) Environment.SetEnvironmentVariable(name, null);
     }
     static Manager Open() { var form = new Manager(false); form.Show(); Pump(() => Field<Label>(form, "status").Text != "正在自动识别游戏…" && !Field<bool>(form, "busy")); return form; }
 
@@ -53,6 +53,19 @@ public class ManagerTests {
         using (Manager form = Open()) {
             Assert.That(Field<Label>(form, "status").Text, Is.EqualTo("未检测到游戏目录或启动器"));
             Assert.That(Field<Button>(form, "start").Enabled, Is.False);
+            form.Close();
+        }
+        // A root ending in a backslash, as a game at a drive root has, reaches the engine whole.
+        Directory.Move(game, game + "\\");
+        Environment.SetEnvironmentVariable("ROTK_GAME_ROOT", game + "\\"); Environment.SetEnvironmentVariable("ROTK_LAUNCHER_PATH", Path.Combine(game + "\\", "launcher", "ROTK Launcher.exe"));
+        using (Manager form = Open()) {
+            Assert.That(Field<Label>(form, "overview").Text, Does.StartWith("游戏目录：" + game + "\\\n汉化状态：未汉化"));
+            form.Close();
+        }
+        // An engine that dies before its reply shows what it wrote on standard error.
+        Environment.SetEnvironmentVariable("NODE_OPTIONS", "--require ./missing.cjs");
+        using (Manager form = Open()) {
+            Assert.That(Field<Label>(form, "detail").Text, Does.StartWith("后台执行失败，请重新解压程序后重试。").And.Contain("missing.cjs"));
             form.Close();
         }
     }

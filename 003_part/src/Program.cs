@@ -136,9 +136,10 @@ class Manager : Form {
     }
     /// <summary>
     /// The engine arguments are joined into one command-line string. A path containing a double
-    /// quote would break the quoting, so it is rejected rather than passed on.
+    /// quote would break the quoting, so it is rejected rather than passed on. Trailing backslashes,
+    /// as in a drive root, are doubled so that they don't escape the closing quote.
     /// </summary>
-    private string Quote(string s) { if (s.Contains("\"")) throw new Exception("目录包含无效字符"); return "\"" + s + "\""; }
+    private string Quote(string s) { if (s.Contains("\"")) throw new Exception("目录包含无效字符"); return "\"" + s + s.Substring(s.TrimEnd('\\').Length) + "\""; }
     private async Task<Dictionary<string,object>> Execute(string action) {
         string runtime = Path.Combine(home, "runtime", "node.exe"), script = Path.Combine(home, "src", "engine.cjs");
         if (!File.Exists(runtime) || !File.Exists(script)) throw new Exception("程序文件不完整，请完整解压后重试。");
@@ -162,7 +163,8 @@ class Manager : Form {
             Task<string> progress = ReadProgress(process.StandardError, runId);
             string output = process.StandardOutput.ReadToEnd(); process.WaitForExit();
             Dictionary<string,object> data;
-            try { data = json.Deserialize<Dictionary<string,object>>(output); }
+            // An empty reply, from an engine that died before writing one, is a failure too.
+            try { data = json.Deserialize<Dictionary<string,object>>(output); if (data == null) throw new FormatException(); }
             catch { throw new Exception("后台执行失败，请重新解压程序后重试。" + progress.Result); }
             // A reply with no "ok" key, or with ok set to false, is a failure. The engine's
             // "error" text is used as the message when the reply has one.
