@@ -42,8 +42,7 @@ class Manager : Form {
         Font = new Font("Microsoft YaHei UI", 10F);
         BackColor = Color.FromArgb(247, 249, 252);
         AutoScaleMode = AutoScaleMode.Dpi;
-        Label title = new Label { Text = "ROTK 一键中文汉化", Font = new Font("Microsoft YaHei UI", 20F, FontStyle.Bold), ForeColor = Color.FromArgb(25, 35, 55), Location = new Point(24, 18), Size = new Size(472, 40) };
-        Controls.Add(title);
+        Controls.Add(new Label { Text = "ROTK 一键中文汉化", Font = new Font("Microsoft YaHei UI", 20F, FontStyle.Bold), ForeColor = Color.FromArgb(25, 35, 55), Location = new Point(24, 18), Size = new Size(472, 40) });
         Controls.Add(new Label { Text = "一键完成，安心开玩", ForeColor = Color.FromArgb(105, 115, 130), Location = new Point(26, 62), Size = new Size(468, 24) });
         Panel card = new Panel { Location = new Point(24, 98), Size = new Size(472, 202), BackColor = Color.Transparent };
         Controls.Add(card);
@@ -160,12 +159,12 @@ class Manager : Form {
             // Standard error is drained at the same time as standard output is read to the end. If
             // only one pipe were read, the engine could block once the other pipe's buffer filled,
             // and WaitForExit would never return.
-            Task<string> progress = ReadProgress(process.StandardError, runId);
+            Task<string> failure = ReadProgress(process.StandardError, runId);
             string output = process.StandardOutput.ReadToEnd(); process.WaitForExit();
             Dictionary<string,object> data;
             // An empty reply, from an engine that died before writing one, is a failure too.
             try { data = json.Deserialize<Dictionary<string,object>>(output); if (data == null) throw new FormatException(); }
-            catch { throw new Exception("后台执行失败，请重新解压程序后重试。" + progress.Result); }
+            catch { throw new Exception("后台执行失败，请重新解压程序后重试。" + failure.Result); }
             // A reply with no "ok" key, or with ok set to false, is a failure. The engine's
             // "error" text is used as the message when the reply has one.
             if (!data.ContainsKey("ok") || !(bool)data["ok"]) throw new Exception(Convert.ToString(data.ContainsKey("error")?data["error"]:"操作失败"));
@@ -181,10 +180,9 @@ class Manager : Form {
             // Non-JSON lines leave data null and fall through into the failure text.
             try { data = new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(raw); } catch { }
             if (data != null && data.ContainsKey("type") && Convert.ToString(data["type"]) == "progress") {
-                var update = data;
                 // The handle and dispose checks stop BeginInvoke from throwing once the form is
                 // gone.
-                if (!IsDisposed && IsHandleCreated) BeginInvoke(new Action(() => { if (runId == progressRunId && !IsDisposed) ShowProgress(update); }));
+                if (!IsDisposed && IsHandleCreated) BeginInvoke(new Action(() => { if (runId == progressRunId && !IsDisposed) ShowProgress(data); }));
             }
             else if (failure.Length<8192) failure.AppendLine(raw);
         }
